@@ -183,9 +183,10 @@ namespace AMTool
 			try 
 			{
 				AMPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase.ToString()) + "\\";
-				// The CodeBase is a file URI, so after GetDirectoryName the "file:\" prefix is
-				// stripped to leave a device path.
+				// The CodeBase is a file URI, so after GetDirectoryName the "file:\" prefix (on the
+				// device) or the "file:" of "file:/" (under Mono) is stripped to leave a path.
 				if (AMPath.StartsWith(@"file:\")) AMPath=AMPath.Remove(0,@"file:\".Length);
+				if (AMPath.StartsWith("file:/")) AMPath=AMPath.Remove(0,"file:".Length);
 			}	
 			catch (Exception ex)
 			{

@@ -7,6 +7,7 @@ namespace Proc
 	/// <summary>
 	/// Laid out to match the native PROCESS_INFORMATION structure, which CreateProcess fills in.
 	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
 	public class ProcessInfo
 	{
 		public IntPtr hProcess;
