@@ -84,6 +84,33 @@ namespace AMTool.Tests
 			}
 		}
 
+		/// <summary>A number in a text file of the device folder (volume, timeouts/..., bluetooth).</summary>
+		public long? Number(string file)
+		{
+			string path = Path.Combine(DeviceDir, file);
+			return File.Exists(path) ? Convert.ToInt64(File.ReadAllText(path).Trim()) : (long?) null;
+		}
+
+		public void SetNumber(string file, long value)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(DeviceDir, file)));
+			File.WriteAllText(Path.Combine(DeviceDir, file), value + "\n");
+		}
+
+		/// <summary>A REG_DWORD value of a registry key (its file holds the type, then the data).</summary>
+		public int? RegistryValue(string key, string name)
+		{
+			string path = Path.Combine(DeviceDir, "registry", key.Replace('\\', '/'), name);
+			return File.Exists(path) ? BitConverter.ToInt32(File.ReadAllBytes(path), 4) : (int?) null;
+		}
+
+		public void SetRegistryValue(string key, string name, int value)
+		{
+			string dir = Path.Combine(DeviceDir, "registry", key.Replace('\\', '/'));
+			Directory.CreateDirectory(dir);
+			File.WriteAllBytes(Path.Combine(dir, name), BitConverter.GetBytes(4).Concat(BitConverter.GetBytes(value)).ToArray());
+		}
+
 		public bool MapWindowOpen
 		{
 			get { return File.Exists(Path.Combine(DeviceDir, "windows", "AeroMap")); }
