@@ -222,7 +222,8 @@ static unsigned long read_number(const char *name, unsigned long fallback)
 	device_path(path, name);
 	FILE *f = fopen(path, "r");
 	if (!f) return fallback;
-	if (fscanf(f, "%li", (long *) &fallback) != 1) { }
+	long value;
+	if (fscanf(f, "%li", &value) == 1) fallback = (unsigned long) value;
 	fclose(f);
 	return fallback;
 }

@@ -27,8 +27,7 @@ namespace AMTool.Tests
 		/// <summary>Writes AMTool.ini from the given lines, the other features OFF.</summary>
 		public Device(params string[] ini)
 		{
-			Random random = new Random();
-			string name = new string(Enumerable.Range(0, 10).Select(i => (char) ('a' + random.Next(26))).ToArray());
+			string name = new string(Guid.NewGuid().ToByteArray().Select(b => (char) ('a' + b % 26)).ToArray());
 			Folder = Path.Combine(Path.GetTempPath(), "amtool-" + name);
 			DeviceDir = Path.Combine(Folder, "device");
 			Directory.CreateDirectory(DeviceDir);
@@ -51,10 +50,11 @@ namespace AMTool.Tests
 			return Path.Combine(Folder, file).Replace('/', '\\');
 		}
 
+		/// <summary>Starts the launcher with the given arguments, null ones left out.</summary>
 		public Process Start(params string[] args)
 		{
 			ProcessStartInfo psi = new ProcessStartInfo("mono",
-				"AMTool.exe " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
+				"AMTool.exe " + string.Join(" ", args.Where(a => a != null).Select(a => "\"" + a + "\"")));
 			psi.UseShellExecute = false;
 			psi.WorkingDirectory = Folder;
 			psi.EnvironmentVariables["CE_DEVICE_DIR"] = DeviceDir;

@@ -61,7 +61,7 @@ namespace AMTool.Tests
 			using (Device d = new Device(restoreMode))
 			{
 				d.Env["MAPAPP_SECONDS"] = "2";
-				TimeSpan took = d.Run(new[] { d.DevicePath("mapapp"), option }.Where(a => a != null).ToArray());
+				TimeSpan took = d.Run(d.DevicePath("mapapp"), option);
 				Assert.True(took.TotalSeconds >= 2);
 				Assert.False(d.MapWindowOpen);
 				Assert.Equal("WaitForSingleObject " + d.Folder + "/mapapp exited 0", d.Journal.Last());

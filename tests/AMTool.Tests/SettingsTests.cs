@@ -16,7 +16,7 @@ namespace AMTool.Tests
 		{
 			using (Device d = new Device("VOLUME=50"))
 			{
-				d.Run(new[] { d.DevicePath("mapapp"), option }.Where(a => a != null).ToArray());
+				d.Run(d.DevicePath("mapapp"), option);
 				string[] journal = d.Journal;
 				int volume = Array.FindIndex(journal, l => l.StartsWith("waveOutSetVolume"));
 				int start = Array.FindIndex(journal, l => l.StartsWith("CreateProcess"));
