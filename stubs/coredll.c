@@ -154,7 +154,9 @@ intptr_t CreateMutex(void *attributes, int initialOwner, const char *name)
 	if (fd < 0) return 0;
 	last_error = (flock(fd, LOCK_EX | LOCK_NB) != 0 && errno == EWOULDBLOCK) ? ERROR_ALREADY_EXISTS : 0;
 	journal("CreateMutex %s%s", name ? name : "", last_error ? " already exists" : "");
-	return new_handle(H_MUTEX, name);
+	intptr_t h = new_handle(H_MUTEX, name);
+	errno = last_error; /* Mono's Marshal.GetLastWin32Error reads errno */
+	return h;
 }
 
 int CreateProcess(const char *image, const char *cmdLine, void *pa, void *ta, int inherit, int flags,

@@ -165,7 +165,8 @@ namespace AMTool
 				else if (A.ToLower().StartsWith("/vr3")) AMVer = 3;         // Set AMVer=3
 			}
 
-			// AMTool start - FastStart
+			// AMTool start - FastStart; without a program path it waits for the ini lookup
+			if (AMFile=="") SafeMemMode = true;
 			if (!SafeMemMode)
 			{
 				ShowMessage("Debug: CreateProcess - FastStart");
@@ -203,17 +204,15 @@ namespace AMTool
 			Hashtable htINI = new Hashtable(new System.Collections.CaseInsensitiveHashCodeProvider(),
 				                            new System.Collections.CaseInsensitiveComparer());
 			string Sor=null;
-			// OpenText throws if the ini file is missing. The earlier check only warns and does
-			// not stop this call.
-			System.IO.TextReader stream = System.IO.File.OpenText(AMTool_ini);
+			// A missing ini file reads as an empty one, so every key takes its default.
+			System.IO.TextReader stream = System.IO.File.Exists(AMTool_ini)?System.IO.File.OpenText(AMTool_ini):(System.IO.TextReader)new System.IO.StringReader("");
 			try 
 			{
-				// Lines are split at the first '=' and lines starting with ';' are skipped. A
-				// duplicate key makes Add throw and ends the run.
+				// Lines are split at the first '=' and lines starting with ';' are skipped. A key
+				// given twice keeps its last value.
 				while (null != (Sor = stream.ReadLine()))
 					if ((-1<Sor.IndexOf("=")) && (!Sor.StartsWith(";")))
-						htINI.Add(Sor.Substring(0,Sor.IndexOf("=")),
-							      Sor.Substring(Sor.IndexOf("=")+1));
+						htINI[Sor.Substring(0,Sor.IndexOf("="))] = Sor.Substring(Sor.IndexOf("=")+1);
 			}
 			finally
 			{
@@ -255,10 +254,11 @@ namespace AMTool
 					long Volume = Convert.ToInt64(GetValue(htINI,"VOLUME"));
 					if (0<=Volume)
 					{
-						// Values above 100 are capped, so 50 gives 65535*50/100 = 32767. Only the
-						// low 16 bits are written.
+						// Values above 100 are capped, so 50 gives 65535*50/100 = 32767 in the low
+						// word (left channel) and the high word (right channel).
 						Volume=(Volume<100)?Volume:100;
 						int Talca = (int)(65535*Volume/100);
+						Talca = Talca | (Talca<<16);
 						// The old level is read only when a new one is set, so OldVolume stays -1
 						// and the later restore is skipped.
 						waveOutGetVolume(IntPtr.Zero,ref OldVolume);

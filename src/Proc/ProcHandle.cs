@@ -53,7 +53,7 @@ namespace Proc
 		[DllImport("CoreDll.dll")]
 		extern static int WaitForSingleObject(IntPtr Handle, Int32 Wait);
 
-		[DllImport("coredll.dll")]
+		[DllImport("coredll.dll", SetLastError=true)]
 		extern static int CreateMutex(
 			IntPtr lpMutexAttributes, 
 			bool InitialOwner, 
@@ -118,7 +118,7 @@ namespace Proc
 			if (CreateMutex(IntPtr.Zero, true, "amtool")!=0)
 			{
 				// Check To see if the error returned was that the mutex already exists. 
-				if (GetLastError() == ERROR_ALREADY_EXISTS)
+				if (Marshal.GetLastWin32Error() == ERROR_ALREADY_EXISTS)
 				{
 					// The Mutex already exists if the function succeeded but the last error
 					// contains the ERROR_ALREADY_EXISTS message.

@@ -155,13 +155,13 @@ namespace Reg
 			int		lpSecurity	=	0;
 			int		lReturn		=	0;
 			int		cnt;
-			// The array length equals the string length, so "Software\X" gives a 10-element array
-			// holding just those characters.
-			char[]	cSubKey		=	new char[SubKey.Length];
+			// One element longer than the string, so "Software\X" gives an 11-element array
+			// whose last element is the terminating null.
+			char[]	cSubKey		=	new char[SubKey.Length+1];
 
 			try
 			{
-				cnt = cSubKey.GetLength(0);
+				cnt = SubKey.Length;
 
 				for (int i=0; i<cnt; i++)
 					cSubKey[i] = SubKey[i];
@@ -311,9 +311,8 @@ namespace Reg
 			catch(Exception e)
 			{
 				Console.WriteLine("Exception setting value: " + e.Message);
+				return false;
 			}
-			// Reached both on success and after a caught exception, so only a nonzero native code
-			// produces false.
 			return true;
 		}
 
@@ -356,6 +355,7 @@ namespace Reg
 			catch(Exception e)
 			{
 				Console.WriteLine("Exception setting value: " + e.Message);
+				return false;
 			}
 			return true;
 		}
@@ -388,6 +388,7 @@ namespace Reg
 			catch(Exception e)
 			{
 				Console.WriteLine("Exception setting value: " + e.Message);
+				return false;
 			}
 			return true;
 		}
@@ -419,6 +420,7 @@ namespace Reg
 			catch(Exception e)
 			{
 				Console.WriteLine("Exception deleting value: " + e.Message);
+				return false;
 			}
 			return true;
 		}
@@ -450,6 +452,7 @@ namespace Reg
 			catch(Exception e)
 			{
 				Console.WriteLine("Failed to delete key: " + e.Message);
+				return false;
 			}
 			return true;
 		}

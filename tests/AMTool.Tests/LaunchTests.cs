@@ -20,6 +20,22 @@ namespace AMTool.Tests
 		}
 
 		[Theory]
+		[InlineData(true)]
+		[InlineData(false)]
+		public void AMissingIniOrAKeyGivenTwiceStillStartsTheProgram(bool missing)
+		{
+			// With no ini every key takes its default, RESTOREMODE=ON among them; a key given
+			// twice keeps its last value.
+			using (Device d = new Device("RESTOREMODE=ON", "RESTOREMODE=OFF"))
+			{
+				if (missing) File.Delete(Path.Combine(d.Folder, "AMTool.ini"));
+				d.Run(d.DevicePath("mapapp"));
+				Assert.Contains("CreateProcess " + d.Folder + "/mapapp", d.Journal);
+				Assert.Equal(missing, d.Journal.Last().StartsWith("WaitForSingleObject"));
+			}
+		}
+
+		[Theory]
 		[InlineData("/2", "maptwo")]
 		[InlineData("/v2", "maptwo")]
 		[InlineData("/3", "mapthree")]

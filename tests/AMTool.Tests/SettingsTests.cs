@@ -10,13 +10,16 @@ namespace AMTool.Tests
 		private const string Backlight = @"HKEY_CURRENT_USER\ControlPanel\Backlight";
 
 		[Theory]
-		[InlineData(null, true)]
-		[InlineData("/f", false)]
-		public void ProgramStartsAfterTheSettingsUnlessFastStart(string option, bool after)
+		[InlineData(true, null, true)]
+		[InlineData(true, "/f", false)]
+		[InlineData(false, "/f", true)]
+		public void ProgramStartsAfterTheSettingsUnlessFastStart(bool named, string option, bool after)
 		{
-			using (Device d = new Device("VOLUME=50"))
+			using (Device d = new Device())
 			{
-				d.Run(d.DevicePath("mapapp"), option);
+				// Without a program path the fast start waits for the ini to name the program.
+				d.WriteIni("VOLUME=50", "AMV2EXE=" + d.DevicePath("mapapp"));
+				d.Run(named ? d.DevicePath("mapapp") : "/2", option);
 				string[] journal = d.Journal;
 				int volume = Array.FindIndex(journal, l => l.StartsWith("waveOutSetVolume"));
 				int start = Array.FindIndex(journal, l => l.StartsWith("CreateProcess"));
@@ -26,8 +29,8 @@ namespace AMTool.Tests
 		}
 
 		[Theory]
-		[InlineData("50", 32767L)]
-		[InlineData("150", 65535L)]
+		[InlineData("50", 0x7FFF7FFFL)]
+		[InlineData("150", 0xFFFFFFFFL)]
 		[InlineData("LOUD", null)]
 		public void VolumeIsScaledCappedOrLeftAlone(string volume, long? expected)
 		{
@@ -82,7 +85,7 @@ namespace AMTool.Tests
 				d.Run(d.DevicePath("mapapp"));
 				string[] journal = d.Journal;
 				int wait = Array.FindIndex(journal, l => l.StartsWith("WaitForSingleObject"));
-				Assert.Contains("waveOutSetVolume 65535", journal.Take(wait));
+				Assert.Contains("waveOutSetVolume 4294967295", journal.Take(wait));
 				Assert.Equal(0x12345678L, d.Number("volume"));
 				Assert.All(new[] { "ACTimeout", "ACBacklightOnTap", "BatteryTimeout", "BacklightOnTap" },
 					n => Assert.Equal(5, d.RegistryValue(Backlight, n)));
