@@ -51,7 +51,6 @@ typedef struct
 } ProcessInfo;
 
 static struct handle handles[MAX_HANDLES];
-static int last_error;
 
 /* Creates the folders on the way to the last slash of path. */
 static void make_dirs(char *path)
@@ -139,11 +138,6 @@ static void resolve_path(const char *in, char *out)
 	}
 }
 
-int GetLastError(void)
-{
-	return last_error;
-}
-
 /* A named mutex held by a lock file until this process ends. */
 intptr_t CreateMutex(void *attributes, int initialOwner, const char *name)
 {
@@ -152,10 +146,10 @@ intptr_t CreateMutex(void *attributes, int initialOwner, const char *name)
 	device_path(path, file);
 	int fd = open(path, O_RDWR | O_CREAT | O_CLOEXEC, 0644);
 	if (fd < 0) return 0;
-	last_error = (flock(fd, LOCK_EX | LOCK_NB) != 0 && errno == EWOULDBLOCK) ? ERROR_ALREADY_EXISTS : 0;
-	journal("CreateMutex %s%s", name ? name : "", last_error ? " already exists" : "");
+	int error = (flock(fd, LOCK_EX | LOCK_NB) != 0 && errno == EWOULDBLOCK) ? ERROR_ALREADY_EXISTS : 0;
+	journal("CreateMutex %s%s", name ? name : "", error ? " already exists" : "");
 	intptr_t h = new_handle(H_MUTEX, name);
-	errno = last_error; /* Mono's Marshal.GetLastWin32Error reads errno */
+	errno = error; /* the last error: Mono's Marshal.GetLastWin32Error reads errno */
 	return h;
 }
 

@@ -42,9 +42,6 @@ namespace Proc
 			);
 
 		[DllImport("CoreDll.dll")]
-		extern static int GetLastError();
-
-		[DllImport("CoreDll.dll")]
 		extern static int GetExitCodeProcess(IntPtr hProcess, out int exitcode);
 
 		[DllImport("CoreDll.dll")]
