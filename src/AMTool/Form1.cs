@@ -183,7 +183,7 @@ namespace AMTool
 			string AMPath="";
 			try 
 			{
-				AMPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase.ToString()) + "\\";
+				AMPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase) + "\\";
 				// The CodeBase is a file URI, so after GetDirectoryName the "file:\" prefix (on the
 				// device) or the "file:" of "file:/" (under Mono) is stripped to leave a path.
 				if (AMPath.StartsWith(@"file:\")) AMPath=AMPath.Remove(0,@"file:\".Length);
@@ -226,7 +226,7 @@ namespace AMTool
 
 				if (AMVer==0)
 				{
-					string AMExe = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase.ToString();
+					string AMExe = System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase;
 					// The version is guessed from a '2' or '3' anywhere in the executable path,
 					// with '2' checked first.
 					AMVer = (-1<AMExe.IndexOf("2"))?2:((-1<AMExe.IndexOf("3"))?3:0);
@@ -257,12 +257,12 @@ namespace AMTool
 						// Values above 100 are capped, so 50 gives 65535*50/100 = 32767 in the low
 						// word (left channel) and the high word (right channel).
 						Volume=(Volume<100)?Volume:100;
-						int Talca = (int)(65535*Volume/100);
-						Talca = Talca | (Talca<<16);
+						int NewVolume = (int)(65535*Volume/100);
+						NewVolume = NewVolume | (NewVolume<<16);
 						// The old level is read only when a new one is set, so OldVolume stays -1
 						// and the later restore is skipped.
 						waveOutGetVolume(IntPtr.Zero,ref OldVolume);
-						waveOutSetVolume(IntPtr.Zero,Talca);
+						waveOutSetVolume(IntPtr.Zero,NewVolume);
 					}
 				}
 			}
@@ -499,7 +499,7 @@ namespace AMTool
 						try
 						{
 							DateTime SaveDateTime = System.DateTime.Now;
-							if (GetValue(htINI,"GPSDNAMEBY","FILEDATE")) SaveDateTime = GPSFile.LastWriteTime;;
+							if (GetValue(htINI,"GPSDNAMEBY","FILEDATE")) SaveDateTime = GPSFile.LastWriteTime;
 
 							// The ini values are upper-cased, so the placeholders must be written
 							// in capitals. {YY} is replaced before {Y} so the four-digit year is
