@@ -86,14 +86,14 @@ namespace BthToggleRadio
 				int stat = GetWidcommStatus();
 				if (stat==-1) return -1;
 
-				IntPtr widComWnd = BthToggleRadio.BthRadio.FindWindow("WCE_BTTRAY","Bluetooth Console");
+				IntPtr widComWnd = FindWindow("WCE_BTTRAY","Bluetooth Console");
 				if (widComWnd == IntPtr.Zero ) return -2;
 				
 				if (stat==0)
 				{
 					// The stack is switched on only when the status reads 0. The one-second sleep
 					// gives it time to come up before the caller goes on.
-					BthToggleRadio.BthRadio.SendMessage(widComWnd,WM_COMMAND,0x1002,0);
+					SendMessage(widComWnd,WM_COMMAND,0x1002,0);
 					System.Threading.Thread.Sleep(1000);
 					bWasBlueToothTurnedOn = true;
 				}
@@ -103,8 +103,8 @@ namespace BthToggleRadio
 			{
 				if (bWasBlueToothTurnedOn && (GetWidcommStatus()==1))
 				{
-					IntPtr widComWnd = BthToggleRadio.BthRadio.FindWindow("WCE_BTTRAY","Bluetooth Console");
-					if (widComWnd != IntPtr.Zero ) BthToggleRadio.BthRadio.SendMessage(widComWnd,WM_COMMAND,0x1001,0);
+					IntPtr widComWnd = FindWindow("WCE_BTTRAY","Bluetooth Console");
+					if (widComWnd != IntPtr.Zero ) SendMessage(widComWnd,WM_COMMAND,0x1001,0);
 				}
 				bWasBlueToothTurnedOn = false;
 				return 0;
