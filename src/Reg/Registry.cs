@@ -44,10 +44,10 @@ namespace Reg
 			/// Predefined root handles; the numeric value is cast to uint and passed directly as
 			/// the hKey argument of the native calls.
 			/// </summary>
-			HKEY_CLASSES_ROOT		= unchecked((uint) 0x80000000),
-			HKEY_CURRENT_USER		= unchecked((uint) 0x80000001),
-			HKEY_LOCAL_MACHINE		= unchecked((uint) 0x80000002),
-			HKEY_USERS				= unchecked((uint) 0x80000003)
+			HKEY_CLASSES_ROOT		= 0x80000000,
+			HKEY_CURRENT_USER		= 0x80000001,
+			HKEY_LOCAL_MACHINE		= 0x80000002,
+			HKEY_USERS				= 0x80000003
 		};
 
 
