@@ -8,11 +8,10 @@ export LD_LIBRARY_PATH := $(CURDIR)/stubs/bin$(if $(LD_LIBRARY_PATH),:$(LD_LIBRA
 all: $(STUB)
 	dotnet build src/AMTool/AMTool.csproj
 
-# One library under the three names that the code imports, so its state is kept once.
+# One library under the two names that the code imports, so its state is kept once.
 $(STUB): stubs/coredll.c
 	mkdir -p stubs/bin
 	gcc -Wall -O2 -shared -fPIC -o $@ $<
-	ln -sf libcoredll.so stubs/bin/libCoreDll.so
 	ln -sf libcoredll.so stubs/bin/libBthUtil.so
 
 test: $(STUB)

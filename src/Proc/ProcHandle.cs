@@ -41,13 +41,13 @@ namespace Proc
 			ProcessInfo pi                     // process information
 			);
 
-		[DllImport("CoreDll.dll")]
+		[DllImport("coredll.dll")]
 		extern static int GetExitCodeProcess(IntPtr hProcess, out int exitcode);
 
-		[DllImport("CoreDll.dll")]
+		[DllImport("coredll.dll")]
 		extern static int CloseHandle(IntPtr hProcess);
 
-		[DllImport("CoreDll.dll")]
+		[DllImport("coredll.dll")]
 		extern static int WaitForSingleObject(IntPtr Handle, Int32 Wait);
 
 		[DllImport("coredll.dll", SetLastError=true)]

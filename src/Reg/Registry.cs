@@ -64,7 +64,7 @@ namespace Reg
 		/// Unlike the other imports, this one takes the subkey as a char array, which CreateKey
 		/// builds by copying the string one character at a time.
 		/// </summary>
-		[System.Runtime.InteropServices.DllImport( "coredll")]
+		[System.Runtime.InteropServices.DllImport( "coredll.dll")]
 		private static extern int RegCreateKeyExW(uint hKey,
 			char[] lpSubKey, int lpReserved, string lpClass, int dwOptions,
 			int samDesired, ref int lpSecurityAttributes, ref int phkResult,
